@@ -1,6 +1,5 @@
 # Runs the Pester tests in this folder; exits with the number of failed tests.
-$packages = if ($env:NUGET_PACKAGES) { $env:NUGET_PACKAGES } else { Join-Path $HOME '.nuget/packages' }
-Import-Module (Join-Path $packages 'pester/5.7.1/tools/Pester.psd1')
+Import-Module (Join-Path $HOME '.nuget/packages/pester/5.7.1/tools/Pester.psd1')
 $config = New-PesterConfiguration
 $config.Run.Path = $PSScriptRoot
 $config.Run.PassThru = $true

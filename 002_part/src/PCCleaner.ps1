@@ -21,7 +21,7 @@ function Show-Message([string]$Text) {
 }
 
 function Show-Scan {
-    $folder = $txtFolder.Text.Trim().Trim('"')
+    $folder = $txtFolder.Text.Trim()
     if (-not $folder -or -not (Test-Path -LiteralPath $folder -PathType Container)) {
         Show-Message 'Please enter a folder to scan.'
         return

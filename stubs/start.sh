@@ -6,4 +6,4 @@
 here="$(cd "$(dirname "$0")" && pwd)"
 ln -sf "WindowsPowerShell/v1.0/powershell.exe" "$here/WindowsPowerShell\\v1.0\\powershell.exe"
 cd "$here" || exit 1
-exec mono "$here/../002_part/src/bin/Debug/net48/Obbera Clean.exe" "$@"
+exec mono "$here/../src/ObberaClean/bin/Debug/net48/Obbera Clean.exe" "$@"

@@ -1,7 +1,7 @@
 # The cleaner's core on folders and files that the tests make. The core is copied into the test drive, as
 # the launcher copies it into the app folder, so that its cleanup-log.txt is written there.
 BeforeAll {
-    Copy-Item (Join-Path $PSScriptRoot '../002_part/src/CleanerCore.ps1') $TestDrive
+    Copy-Item (Join-Path $PSScriptRoot '../src/ObberaClean/CleanerCore.ps1') $TestDrive
     . (Join-Path $TestDrive 'CleanerCore.ps1')
 
     function New-TestFile([string]$Path, [string]$Text, [int]$DaysOld = 0) {

@@ -2,7 +2,7 @@
 # XDG_DATA_HOME, which Mono takes for LocalApplicationData, pointed at a fresh folder.
 BeforeAll {
     $root = Split-Path $PSScriptRoot
-    $source = Join-Path $root '002_part/src'
+    $source = Join-Path $root 'src/ObberaClean'
     $files = 'PCCleaner.ps1', 'CleanerCore.ps1', 'MainWindow.xaml', 'app.ico', 'app-bg.jpg', 'Widget.ps1', 'Widget.xaml'
     $dataHome = $env:XDG_DATA_HOME
 

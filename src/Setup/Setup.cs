@@ -405,16 +405,16 @@ static class Setup
             string exeTarget = Path.Combine(target, ExeName);
             // File.Create overwrites an existing exe, which is how an update replaces the app in
             // place.
-            using (Stream zip = Res("app.exe"))
+            using (Stream appExe = Res("app.exe"))
             using (FileStream fs = File.Create(exeTarget))
-                zip.CopyTo(fs);
+                appExe.CopyTo(fs);
 
-            string thisEnough = Assembly.GetExecutingAssembly().Location;
+            string thisFile = Assembly.GetExecutingAssembly().Location;
             string uninstallerTarget = Path.Combine(target, UninstallerName);
             // This skips the copy when Setup already runs as the target Uninstall.exe, because a
             // file cannot be copied onto itself. The comparison ignores case, as Windows paths do.
-            if (!string.Equals(Path.GetFullPath(thisEnough), uninstallerTarget, StringComparison.OrdinalIgnoreCase))
-                File.Copy(thisEnough, uninstallerTarget, true);
+            if (!string.Equals(Path.GetFullPath(thisFile), uninstallerTarget, StringComparison.OrdinalIgnoreCase))
+                File.Copy(thisFile, uninstallerTarget, true);
 
             await Step("Creating shortcuts...", 62);
             string desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Obbera Clean.lnk");
